@@ -12,7 +12,7 @@ namespace MiroNex;
 
 internal static class ClientPackages
 {
-    private static readonly string[] CoreCefFiles =
+    internal static readonly string[] CoreCefFiles =
     {
         "cef.asi", "cef/client.dll", "cef/renderer.exe", "cef/libcef.dll",
         "cef/icudtl.dat", "cef/resources.pak", "cef/chrome_elf.dll",
