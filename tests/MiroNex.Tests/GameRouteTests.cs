@@ -23,8 +23,9 @@ public class GameRouteTests
         {
             await process.StandardOutput.ReadLineAsync(); // bound and listening
             await GameEndpoint.ProbeAsync(output);
-            Assert.Equal("127.0.0.1", Origin.Report(output).GetProperty("connectHost").GetString());
-            Assert.Equal("localhost", Origin.Report(output).GetProperty("configuredHost").GetString());
+            var route = Origin.Report(output);
+            Assert.Equal("127.0.0.1", route.GetProperty("connectHost").GetString());
+            Assert.Equal("localhost", route.GetProperty("configuredHost").GetString());
 
             File.WriteAllText(config, JsonSerializer.Serialize(new { website = "https://another.example", network = new { port = settings.GamePort } }));
             await GameEndpoint.ProbeAsync(output);

@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -113,7 +112,7 @@ public class UpdateTests
         using (var zip = ZipFile.Open(evil, ZipArchiveMode.Create)) { zip.CreateEntry("cef/index.html"); zip.CreateEntry("gta_sa.asi"); }
         var manifest = JsonNode.Parse(await Origin.ManifestAsync())!;
         manifest["cef_package"]!["url"] = LauncherSettings.Current.WebBaseUrl + "/evil/cef-package.zip";
-        manifest["cef_package"]!["sha256"] = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(evil))).ToLowerInvariant();
+        manifest["cef_package"]!["sha256"] = await ClientDownload.HashAsync(evil);
         manifest["cef_package"]!["size"] = new FileInfo(evil).Length;
         Origin.Write(Path.Combine(game, "cef/index.html"), "corrupted UI");
         using var http = new HttpClient();
