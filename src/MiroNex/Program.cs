@@ -272,7 +272,7 @@ namespace MiroNex
                 if (File.Exists(targetExe))
                 {
                     var dst = new FileInfo(targetExe);
-                    if (dst.Length == src.Length && Math.Abs((dst.LastWriteTimeUtc - src.LastWriteTimeUtc).TotalSeconds) < 2) return;
+                    if (dst.LastWriteTimeUtc > src.LastWriteTimeUtc.AddSeconds(2) || dst.Length == src.Length && Math.Abs((dst.LastWriteTimeUtc - src.LastWriteTimeUtc).TotalSeconds) < 2) return;
                     try { File.SetAttributes(targetExe, FileAttributes.Normal); } catch { }
                 }
                 File.Copy(sourceExe, targetExe, true);

@@ -315,8 +315,8 @@ internal static class ClientPackages
             JsonSerializer.Serialize(new
             {
                 cef = manifest.RootElement
-                    .GetProperty("cef_package")
-                    .GetProperty("version").GetString(),
+                    .TryGetProperty("cef_package", out var package)
+                    ? package.GetProperty("version").GetString() : null,
                 cef_ready = checkedCef,
                 unicode = File.Exists(Path.Combine(folder, "MitetecVietnamese.asi"))
             })).ConfigureAwait(false);

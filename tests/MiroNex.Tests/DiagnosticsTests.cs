@@ -12,7 +12,7 @@ public class DiagnosticsTests
         File.WriteAllText(output, JsonSerializer.Serialize(LauncherSettings.Current));
 
         var settings = Origin.Report(output);
-        Assert.Equal("MITETEC \"Test\"", settings.GetProperty("app_name").GetString());
+        Assert.Equal("MITETEC \"Test\" 'VN'", settings.GetProperty("app_name").GetString());
         Assert.Equal($"http://127.0.0.1:{TestSetup.WebPort}", settings.GetProperty("app_url").GetString());
         Assert.Equal("localhost", settings.GetProperty("game_host").GetString());
         Assert.Equal(TestSetup.GamePort, settings.GetProperty("game_port").GetInt32());

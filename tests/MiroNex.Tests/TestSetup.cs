@@ -22,9 +22,9 @@ internal static class TestSetup
         File.WriteAllLines(settings, new[]
         {
             "# MITETEC test run",
-            "export APP_NAME=\"MITETEC \\\"Test\\\"\"",
+            "export APP_NAME=\"MITETEC \\\"Test\\\" \\'VN\\'\" # display name",
             $"APP_URL=http://127.0.0.1:{WebPort}/ # update origin stand-in",
-            "GAME_HOST='localhost'",
+            "GAME_HOST='localhost' # game server",
             $"export GAME_PORT={GamePort}",
             "LAUNCHER_PREFER_LOCAL_SERVER=yes",
             "DISCORD_URL=https://discord.example/mitetec",

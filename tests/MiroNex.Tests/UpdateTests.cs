@@ -1,5 +1,7 @@
 using System.IO.Compression;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -122,5 +124,35 @@ public class UpdateTests
         Assert.Equal("corrupted UI", Read(game, "cef/index.html"));
         Assert.Equal(Origin.Served("cef/libcef.dll"), Read(game, "cef/libcef.dll"));
         Assert.Empty(Directory.GetDirectories(game, ".mitetec_cef_stage_*"));
+    }
+}
+
+[CollectionDefinition(nameof(OwnOrigin), DisableParallelization = true)]
+public class OwnOrigin { }
+
+// Points the settings at another origin for one sync, so it runs alone.
+[Collection(nameof(OwnOrigin))]
+public class OwnOriginTests
+{
+    [Fact]
+    public async Task SyncClientPackages_WritesTheStatusForAManifestWithoutCefPackage()
+    {
+        var game = Origin.NewGame("gta_sa.exe");
+        await ClientPackages.SyncAsync(game);
+        var manifest = JsonNode.Parse(await Origin.ManifestAsync())!.AsObject();
+        manifest.Remove("cef_package");
+        var tcp = new TcpListener(IPAddress.Loopback, 0);
+        tcp.Start(); var url = "http://127.0.0.1:" + ((IPEndPoint)tcp.LocalEndpoint).Port; tcp.Stop();
+        using var listener = new HttpListener { Prefixes = { url + "/" } };
+        listener.Start();
+        var served = Task.Run(async () => { var context = await listener.GetContextAsync(); await context.Response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(manifest)); context.Response.Close(); });
+        var origin = LauncherSettings.Current.WebBaseUrl;
+        LauncherSettings.Current.WebBaseUrl = url;
+        try { await ClientPackages.SyncAsync(game); } finally { LauncherSettings.Current.WebBaseUrl = origin; }
+        await served;
+
+        var report = Origin.Report(Path.Combine(game, "client_package_sync.json"));
+        Assert.Equal(JsonValueKind.Null, report.GetProperty("cef").ValueKind);
+        Assert.True(report.GetProperty("cef_ready").GetBoolean());
     }
 }

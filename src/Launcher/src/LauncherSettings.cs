@@ -56,8 +56,8 @@ public sealed class LauncherSettings
             var key = line[..i].Trim();
             if (!new[] {"APP_NAME","APP_URL","GAME_HOST","GAME_PORT","VOICE_PORT","LAUNCHER_PREFER_LOCAL_SERVER","DISCORD_URL","FACEBOOK_URL","YOUTUBE_URL","TIKTOK_URL","INSTAGRAM_URL","WEBSITE_URL"}.Contains(key)) continue;
             var value = line[(i+1)..].Trim();
-            if (value.StartsWith('"')) value = JsonSerializer.Deserialize<string>(value) ?? "";
-            else if (value.Length >= 2 && value.StartsWith('\'') && value.EndsWith('\'')) value = value[1..^1];
+            if (value.StartsWith('"')) { var reader = new Utf8JsonReader(System.Text.Encoding.UTF8.GetBytes(System.Text.RegularExpressions.Regex.Replace(value, @"\\.", m => m.Value == @"\'" ? "'" : m.Value))); reader.Read(); value = reader.GetString() ?? ""; }
+            else if (value.StartsWith('\'') && value.LastIndexOf('\'') is var end and > 0 && (end == value.Length - 1 || value[(end + 1)..].TrimStart().StartsWith('#'))) value = value[1..end];
             else { var comment = value.IndexOf(" #", StringComparison.Ordinal); if (comment >= 0) value = value[..comment].TrimEnd(); }
             switch (key) { case "APP_NAME": AppName = value; break; case "APP_URL": WebBaseUrl = value; break; case "GAME_HOST": ServerHost = value; break; case "GAME_PORT": GamePort = int.Parse(value); break; case "VOICE_PORT": VoicePort = int.Parse(value); break; case "LAUNCHER_PREFER_LOCAL_SERVER": PreferLocalServer = value.Equals("true", StringComparison.OrdinalIgnoreCase) || value == "1" || value.Equals("yes", StringComparison.OrdinalIgnoreCase); break; case "DISCORD_URL": Socials["discord"] = value; break; case "FACEBOOK_URL": Socials["facebook"] = value; break; case "YOUTUBE_URL": Socials["youtube"] = value; break; case "TIKTOK_URL": Socials["tiktok"] = value; break; case "INSTAGRAM_URL": Socials["instagram"] = value; break; case "WEBSITE_URL": Socials["website"] = value; break; }
         }
