@@ -15,8 +15,7 @@ internal static class TestSetup
     [ModuleInitializer]
     internal static void Initialize()
     {
-        var tcp = new TcpListener(IPAddress.Loopback, 0);
-        tcp.Start(); WebPort = ((IPEndPoint)tcp.LocalEndpoint).Port; tcp.Stop();
+        WebPort = FreeTcpPort();
         using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) GamePort = ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
         var settings = Path.Combine(Root, "launcher.env");
         File.WriteAllLines(settings, new[]
@@ -32,6 +31,13 @@ internal static class TestSetup
         });
         Environment.SetEnvironmentVariable("MITETEC_CONFIG_FILE", settings);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
+    }
+
+    internal static int FreeTcpPort()
+    {
+        var tcp = new TcpListener(IPAddress.Loopback, 0);
+        tcp.Start(); var port = ((IPEndPoint)tcp.LocalEndpoint).Port; tcp.Stop();
+        return port;
     }
 }
 

@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -141,8 +140,7 @@ public class OwnOriginTests
         await ClientPackages.SyncAsync(game);
         var manifest = JsonNode.Parse(await Origin.ManifestAsync())!.AsObject();
         manifest.Remove("cef_package");
-        var tcp = new TcpListener(IPAddress.Loopback, 0);
-        tcp.Start(); var url = "http://127.0.0.1:" + ((IPEndPoint)tcp.LocalEndpoint).Port; tcp.Stop();
+        var url = "http://127.0.0.1:" + TestSetup.FreeTcpPort();
         using var listener = new HttpListener { Prefixes = { url + "/" } };
         listener.Start();
         var served = Task.Run(async () => { var context = await listener.GetContextAsync(); await context.Response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(manifest)); context.Response.Close(); });
