@@ -13,15 +13,15 @@ namespace MiroNex
 {
     public static class Program
     {
-        // [MITETEC RETURNOLD] Nhãn hiển thị hợp lệ (chỉ là display/title, KHÔNG phải tên file/folder thật).
+        // Nhãn hiển thị hợp lệ (chỉ là display/title, KHÔNG phải tên file/folder thật).
         public const string BrandDisplayName = "MITETEC Online";
-        // [MITETEC RETURNOLD] Tên file exe CHUẨN bắt buộc cho distribution duy nhất.
+        // Tên file exe CHUẨN bắt buộc cho distribution duy nhất.
         public const string CanonicalExeName = "MITETEC Online.exe";
-        // [MITETEC SILENT AUTOUPDATE] Tên legacy GIỮ tương thích song song với tên cũ cho runtime/server/setup/shortcut cũ.
+        // Tên legacy GIỮ tương thích song song với tên cũ cho runtime/server/setup/shortcut cũ.
         public const string LegacyCompatibleExeName = "MITETEC_Launcher.exe";
-        // [MITETEC RETURNOLD] Tên setup exe tích hợp/đồng bộ.
+        // Tên setup exe tích hợp/đồng bộ.
         public const string SetupExeName = "MITETEC_Online_Setup.exe";
-        // [MITETEC RETURNOLD] Tên icon file chuẩn bắt buộc.
+        // Tên icon file chuẩn bắt buộc.
         public const string IconFileName = "mitetec_icon.ico";
 
         private static bool _cleanupRegistered = false;
@@ -48,7 +48,7 @@ namespace MiroNex
 
                 string currentExeDir = (Path.GetDirectoryName(currentExe) ?? AppDomain.CurrentDomain.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
-                // [MITETEC SILENT AUTOUPDATE] Nhận diện mode chạy trực tiếp trên máy DEV/SERVER/Visual Studio repo.
+                // Nhận diện mode chạy trực tiếp trên máy DEV/SERVER/Visual Studio repo.
                 // Trong mode này chỉ copy exe khi thư mục cài chưa có canonical exe.
                 bool serverOrDevDir = File.Exists(Path.Combine(currentExeDir, "MITETEC_WebServer.exe")) ||
                                       File.Exists(Path.Combine(currentExeDir, "CAP_NHAT_MANIFEST.ps1")) ||
@@ -65,13 +65,13 @@ namespace MiroNex
                 string standardIconPath = Path.Combine(standardInstallRoot, IconFileName);
                 ExtractEmbeddedIconToDisk(standardIconPath);
 
-                // [RETURNOLD FINAL COMPAT] Đồng bộ exe hiện tại sang tên chuẩn và tên legacy trong thư mục cài:
+                // Đồng bộ exe hiện tại sang tên chuẩn và tên legacy trong thư mục cài:
                 // 1. Nếu MITETEC Online.exe tồn tại trong thư mục cài -> shortcut trỏ tới nó.
                 // 2. Nếu không -> shortcut trỏ tới exe hiện tại.
                 string canonicalExePath = Path.Combine(standardInstallRoot, CanonicalExeName);
                 string legacyExePath = Path.Combine(standardInstallRoot, LegacyCompatibleExeName);
 
-                // [MITETEC SILENT AUTOUPDATE] Trên máy DEV/SERVER/Visual Studio repo chỉ copy khi chưa có canonical exe.
+                // Trên máy DEV/SERVER/Visual Studio repo chỉ copy khi chưa có canonical exe.
                 if (!serverOrDevDir)
                 {
                     SyncExecutableFile(currentExe, canonicalExePath);
@@ -141,7 +141,7 @@ namespace MiroNex
         }
 
         /// <summary>
-        /// [MITETEC AUTOUPDATE ANTI-BLOAT] ResolveFixedInstallRoot: chọn thư mục cài ổn định, tránh folder tạm.
+        /// ResolveFixedInstallRoot: chọn thư mục cài ổn định, tránh folder tạm.
         /// Thứ tự ưu tiên:
         /// 1. Folder do launcher/setup cung cấp.
         /// 2. LauncherInstallRoot lưu trong Registry (ghi từ lần cài ổn định trước đó).
