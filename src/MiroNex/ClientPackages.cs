@@ -233,7 +233,7 @@ internal static class ClientPackages
                     else
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(output));
-                        ZipFileExtensions.ExtractToFile(entry, output);
+                        entry.ExtractToFile(output);
                     }
                 }
             }
